@@ -1,0 +1,8 @@
+namespace BinderApp.CustomControls
+{
+    public enum CameraOptions
+    {
+        Rear,
+        Front,
+    }
+}

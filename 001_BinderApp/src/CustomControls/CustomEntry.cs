@@ -1,0 +1,12 @@
+using Xamarin.Forms;
+
+namespace BinderApp.CustomControls
+{
+    public class CustomEntry : Entry
+    {
+        public CustomEntry()
+        {
+
+        }
+    }
+}

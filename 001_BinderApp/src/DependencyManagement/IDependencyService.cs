@@ -1,0 +1,7 @@
+namespace BinderApp.DependencyManagement
+{
+    public interface IDependencyService
+    {
+        T Get<T>() where T : class;
+    }
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace BinderApp.Interfaces
+{
+    public interface IEndpointTest
+    {
+        Task<bool> TestEndpoint(string url);
+    }
+}

@@ -1,0 +1,7 @@
+namespace BinderApp.Interfaces
+{
+    public interface IFileHelper
+    {
+        void InitFolders(string networkID);
+    }
+}

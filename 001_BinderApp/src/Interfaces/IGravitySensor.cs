@@ -1,0 +1,9 @@
+namespace BinderApp.Interfaces
+{
+    public interface IGravitySensor
+    {
+        void StopSensor();
+
+        void StartSensor();
+    }
+}

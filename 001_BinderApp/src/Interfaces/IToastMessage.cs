@@ -1,0 +1,7 @@
+namespace BinderApp.Interfaces
+{
+    public interface IToastMessage
+    {
+        void ShowMessage(string text);
+    }
+}

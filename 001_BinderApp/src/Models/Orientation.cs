@@ -1,0 +1,10 @@
+namespace BinderApp.Models
+{
+    public enum Orientation
+    {
+        Landscape,
+        ReverseLandscape,
+        Portrait,
+        ReversePortrait,
+    }
+}

@@ -1,0 +1,7 @@
+namespace BinderApp.data
+{
+    public interface ISQLite
+    {
+        string GetDatabasePath(string path);
+    }
+}
