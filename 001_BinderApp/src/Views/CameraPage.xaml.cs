@@ -20,6 +20,7 @@ using Plugin.Permissions;
 using ClioClient.Requests;
 using System.Net.Http;
 using ClioClient.Requests.Objects;
+using NavigationPage = Xamarin.Forms.NavigationPage;
 
 namespace BinderApp.Views
 {

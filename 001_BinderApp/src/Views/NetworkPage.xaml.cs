@@ -10,6 +10,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Xamarin.Forms.Xaml;
+using Entry = Xamarin.Forms.Entry;
 
 namespace BinderApp.Views
 {
@@ -177,7 +178,7 @@ namespace BinderApp.Views
             }
         }
 
-        async void OnUnfocused(object sender, TextChangedEventArgs e)
+        async void OnUnfocused(object sender, FocusEventArgs e)
         {
             var entry = (Entry)sender;
             // Empty text is allowed so the user can leave the field; only partial IDs of 1 to 4
