@@ -99,8 +99,7 @@ namespace BinderApp.Helpers
             }
             else
             {
-                conn.ExecuteAsync("DELETE FROM AppLocalConfig");
-                return conn.InsertAsync(item);
+                return conn.ExecuteAsync("DELETE FROM AppLocalConfig").ContinueWith(_ => conn.InsertAsync(item)).Unwrap();
             }
         }
 

@@ -155,6 +155,7 @@ namespace BinderApp.Views
 
                 if (GlobalSettings.Instance.PicturesAllowed == 0)
                 {
+                    GlobalSettings.Instance.IsUserLoggedIn = false;
                     await DisplayAlert(AppResource.login_error, AppResource.msg_error_login, AppResource.got_it);
                     await PopupNavigation.Instance.PopAsync(true);
                     IsBusy = false;
