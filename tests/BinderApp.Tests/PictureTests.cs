@@ -31,7 +31,7 @@ namespace BinderApp.Tests
             {
                 session.Describe();
                 session.Do("tap camera_icon_round.png");
-                session.Until(() => Directory.GetFiles(Session.Settings.LastPictureFolder, "*.jpg").Length == i + 1 && session.Describe().Contains("camera_icon_round.png\"\n"), "the shot");
+                session.Until(() => Directory.GetFiles(Session.Settings.LastPictureFolder, "*.jpg").Length == i + 1 && session.Describe().Contains("camera_icon_round.png\"\n") && session.Describe().Contains($"  {i + 1}\n") && session.Describe().Contains("submit_icon.png"), "the shot");
             }
             return session;
         }

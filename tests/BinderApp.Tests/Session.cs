@@ -30,7 +30,7 @@ namespace BinderApp.Tests
         public string Data { get; }
         public static string Attachments { get; } = Path.Combine(Path.GetTempPath(), "binder-test-attachments-" + Guid.NewGuid().ToString("N"));
 
-        public Session(Action<string> before = null)
+        public Session(Action<string> before = null, string data = null)
         {
             _ = serverPort.Value;
             typeof(MessagingCenter).GetMethod("ClearSubscribers", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
@@ -38,7 +38,7 @@ namespace BinderApp.Tests
                 PopupNavigation.Instance.PopAsync();
             Connectivity.SetProfiles(ConnectionProfile.WiFi);
             Gallery.Pick(null);
-            Data = Path.Combine(Path.GetTempPath(), "binder-test-" + Guid.NewGuid().ToString("N"));
+            Data = data ?? Path.Combine(Path.GetTempPath(), "binder-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Data);
             before?.Invoke(Data);
             Phone = Phone.Start(Data);
@@ -74,7 +74,7 @@ namespace BinderApp.Tests
 
         public void Until(Func<bool> condition, string what)
         {
-            Assert.True(Loop.WaitFor(condition, 20000), "timed out waiting for " + what + "\n" + Describe());
+            Assert.True(Loop.WaitFor(condition, 20000), "timed out waiting for " + what + "\n" + Describe() + string.Join("\n", Loop.Errors));
         }
 
         public Page Shown => Loop.Invoke(Screen.ShownPage);

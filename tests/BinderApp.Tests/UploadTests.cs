@@ -1,0 +1,174 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using BinderApp.Helpers;
+using BinderApp.Models;
+using BinderApp.Views;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xunit;
+
+namespace BinderApp.Tests
+{
+    public class UploadTests
+    {
+        /// <summary>Submits the pictures on the camera page and comes back to the main page.</summary>
+        static TransactionUpload Submit(Session session)
+        {
+            session.Describe();
+            session.Do("tap submit_icon.png");
+            session.Do("answer Yes");
+            session.Until(() => session.Shown is MainPage && Session.Settings.TransactionUploadList.Count > 0, "the main page after the submit");
+            session.Settle();
+            if (session.Alert?.Title == "Leave feedback")
+                session.Do("answer Not really");
+            return Session.Settings.TransactionUploadList[0];
+        }
+
+        static string[] Stored(string guid)
+        {
+            var folder = Path.Combine(Session.Attachments, "12345", guid);
+            return Directory.Exists(folder) ? Directory.GetFiles(folder, "*.jpg").Select(Path.GetFileName).OrderBy(f => f).ToArray() : new string[0];
+        }
+
+        [Fact]
+        public void SubmitUploadsTheBatchAndReportsIt()
+        {
+            var session = PictureTests.AtCamera(2);
+            int clio = BinderServer.Server.ClioResults.Count;
+            var batch = Submit(session);
+
+            session.Until(() => batch.Finished, "the batch to finish");
+            Assert.Equal(new[] { "image1.jpg", "image2.jpg" }, Stored(batch.Transaction.TransactionGuid).Intersect(new[] { "image1.jpg", "image2.jpg" }));
+            Assert.Equal("2 of 2", batch.UploadStatusDescription);
+            Assert.Equal("Done", batch.UploadStatus);
+            Assert.Empty(Directory.GetFiles(Path.Combine(Session.Settings.UploadPictureFolder, batch.Identifier)));
+            session.Until(() => Session.Settings.DatabaseHelper.GetTransactionUploadById(batch.Identifier).Result.Finished, "the finished batch saved");
+            Assert.Equal("SH", Session.Settings.DatabaseHelper.GetTransactionUploadById(batch.Identifier).Result.Transaction.TransactionAbbr);
+
+            session.Until(() => BinderServer.Server.ClioResults.Count >= clio + 2, "the Clio reports");
+            var report = BinderServer.Server.ClioResults.Last().ToString();
+            Assert.Contains("<Value>SH</Value>", report);
+            Assert.Contains("<Value>alice</Value>", report);
+            Assert.Contains(Segment.Analytics.Client.Tracked, t => t.Event == "Picture Uploaded");
+        }
+
+        [Fact]
+        public void UnknownTransactionEndsNotFound()
+        {
+            var session = PictureTests.AtCamera(1);
+            session.Loop.Invoke(() => Session.Settings.SelectedTransaction.TransactionGuid = Guid.NewGuid().ToString());
+            var batch = Submit(session);
+
+            session.Until(() => batch.NotFound, "not found");
+            Assert.Equal("Not found", batch.UploadStatus);
+            Assert.Equal("0 of 1", batch.UploadStatusDescription);
+        }
+
+        [Fact]
+        public void FailedUploadsAreRetriedThenListedWithRetrySignAndCanBeDeleted()
+        {
+            var session = PictureTests.AtCamera(1);
+            session.Loop.Invoke(() => Session.Settings.SignedUser.Password = "not-the-hash");
+            var batch = Submit(session);
+            session.Until(() => batch.UploadStatusEnum == Status.Failed && batch.TransactionUploadItemList[0].Status == Status.Failed, "the failed upload");
+
+            session.Do("menu");
+            session.Do("tap Uploads");
+            session.Until(() => session.Shown is LogPage, "the uploads list");
+            var screen = session.Describe();
+            Assert.Contains("0 of 1", screen);
+            Assert.Contains("Error", screen);
+            Assert.Contains("refresh.png", screen);
+
+            session.Do("tap refresh.png");
+            Assert.Equal(Status.Failed, batch.UploadStatusEnum);
+
+            session.Do("tap delete_icon.png");
+            session.Do("tap " + session.Screen.Controls.First(c => c.Kind == "row").Number);
+            session.Do("tap delete_icon.png");
+            Assert.DoesNotContain("row", session.Describe());
+            Assert.Empty(Session.Settings.TransactionUploadList);
+            Assert.Null(Session.Settings.DatabaseHelper.GetTransactionUploadById(batch.Identifier).Result);
+        }
+
+        [Fact]
+        public void WifiOnlyUploadsWaitForWifi()
+        {
+            var session = new Session().SignedIn();
+            session.Do("menu");
+            session.Do("tap Settings");
+            session.Until(() => session.Shown is SettingsPage, "the settings page");
+            session.Do("toggle switch");
+            Assert.True(Session.Settings.DatabaseHelper.AppConfigurations.UseWifiForUploads);
+            session.Phone.Back();
+            session.Settle();
+
+            session.Do("network cellular");
+            PictureTests.AtCamera(1, session);
+            session.Do("tap submit_icon.png");
+            session.Do("answer Yes");
+            session.Until(() => session.Alert != null, "the Wi-Fi offer");
+            session.Do("answer Cancel");
+            session.Until(() => session.Shown is MainPage && Session.Settings.TransactionUploadList.Count > 0, "the main page");
+            var batch = Session.Settings.TransactionUploadList[0];
+            Assert.True(batch.WaitingForConnection);
+            Assert.Equal("Pending", batch.UploadStatus);
+            Assert.Contains(session.Screen.Toasts, t => t.Contains("Wi-Fi") || t.Contains("WiFi") || t.Contains("wifi"));
+
+            session.Do("network wifi");
+            session.Until(() => batch.Finished, "the upload on Wi-Fi");
+        }
+
+        [Fact]
+        public void PendingBatchesAreRebuiltAfterSignIn()
+        {
+            var first = new Session().SignedIn();
+            first.Loop.Invoke(() => { Session.Settings.DatabaseHelper.AppConfigurations.UseWifiForUploads = true; Session.Settings.DatabaseHelper.UpdateConfig(); });
+            first.Do("network cellular");
+            PictureTests.AtCamera(1, first);
+            first.Do("tap submit_icon.png");
+            first.Do("answer Yes");
+            first.Until(() => first.Alert != null, "the Wi-Fi offer");
+            first.Do("answer Cancel");
+            first.Until(() => first.Shown is MainPage && Session.Settings.TransactionUploadList.Count > 0, "the waiting batch");
+            var identifier = Session.Settings.TransactionUploadList[0].Identifier;
+            var leftover = Directory.CreateDirectory(Path.Combine(Session.Settings.UploadPictureFolder, Guid.NewGuid().ToString()));
+            File.WriteAllBytes(Path.Combine(leftover.FullName, "image1.jpg"), new byte[1]);
+
+            var second = new Session(data: first.Data).SignedIn();
+            second.Loop.Invoke(() =>
+            {
+                ImageFileHelper.DeleteTempFolders();
+                Session.Settings.DatabaseHelper.LoadPendingTransactions().Wait();
+                ServerController.UploadRecentPendingItems();
+            });
+            Assert.False(leftover.Exists && Directory.Exists(leftover.FullName));
+            var batch = Session.Settings.TransactionUploadList.Single(b => b.Identifier == identifier);
+            second.Until(() => batch.Finished, "the rebuilt batch uploaded");
+            Assert.Contains("image1.jpg", Stored(batch.Transaction.TransactionGuid));
+        }
+
+        [Fact]
+        public void UploadStatusFollowsFlagsThenItems()
+        {
+            GlobalSettings.Instance = GlobalSettings.Instance ?? new GlobalSettings();
+            var batch = new TransactionUpload { InitialItemsCount = 3 };
+            var done = new TransactionUploadItem(() => null) { Status = Status.Success };
+            var waiting = new TransactionUploadItem(() => null);
+            batch.TransactionUploadItemList.AddRange(new[] { done, waiting });
+
+            Assert.Equal("2 of 3", batch.UploadStatusDescription);
+            Assert.Equal(Status.Failed, batch.UploadStatusEnum);
+            waiting.Status = Status.Uploading;
+            Assert.Equal(Status.Uploading, batch.UploadStatusEnum);
+            batch.WaitingForConnection = true;
+            Assert.Equal(Status.WaitingForWifi, batch.UploadStatusEnum);
+            batch.NotFound = true;
+            batch.Finished = true;
+            Assert.Equal(Status.NotFound, batch.UploadStatusEnum);
+            Assert.Equal("3 of 3", batch.UploadStatusDescription);
+        }
+    }
+}
