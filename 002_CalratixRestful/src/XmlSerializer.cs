@@ -32,7 +32,7 @@ namespace Calratix.Serialization.Tools
                 Result = builder.ToString();
                 return true;
             }
-            catch (InvalidOperationException)
+            catch (Exception e) when (e is InvalidOperationException || e is NotSupportedException)
             {
                 Result = null;
                 return false;

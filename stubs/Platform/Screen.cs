@@ -529,6 +529,11 @@ namespace FormsPlatform
                 return;
             }
             var top = TopPage();
+            if (top is MasterDetailPage drawer && drawer.IsPresented)
+            {
+                drawer.IsPresented = false;
+                return;
+            }
             if (top.SendBackButtonPressed())
                 return;
             if (app.MainPage.Navigation.ModalStack.Count > 0)
