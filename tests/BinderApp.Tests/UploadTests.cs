@@ -44,7 +44,7 @@ namespace BinderApp.Tests
             Assert.Equal("2 of 2", batch.UploadStatusDescription);
             Assert.Equal("Done", batch.UploadStatus);
             Assert.Empty(Directory.GetFiles(Path.Combine(Session.Settings.UploadPictureFolder, batch.Identifier)));
-            session.Until(() => Session.Settings.DatabaseHelper.GetTransactionUploadById(batch.Identifier).Result.Finished, "the finished batch saved");
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => Session.Settings.DatabaseHelper.GetTransactionUploadById(batch.Identifier).Result.Finished, 20000));
             Assert.Equal("SH", Session.Settings.DatabaseHelper.GetTransactionUploadById(batch.Identifier).Result.Transaction.TransactionAbbr);
 
             session.Until(() => BinderServer.Server.ClioResults.Count >= clio + 2, "the Clio reports");
@@ -62,7 +62,8 @@ namespace BinderApp.Tests
             var batch = Submit(session);
 
             session.Until(() => batch.NotFound, "not found");
-            Assert.Equal("Not found", batch.UploadStatus);
+            Assert.Equal(Status.NotFound, batch.UploadStatusEnum);
+            Assert.StartsWith("Sorry, we can't find the transaction", batch.UploadStatus);
             Assert.Equal("0 of 1", batch.UploadStatusDescription);
         }
 
@@ -115,7 +116,7 @@ namespace BinderApp.Tests
             var batch = Session.Settings.TransactionUploadList[0];
             Assert.True(batch.WaitingForConnection);
             Assert.Equal("Pending", batch.UploadStatus);
-            Assert.Contains(session.Screen.Toasts, t => t.Contains("Wi-Fi") || t.Contains("WiFi") || t.Contains("wifi"));
+            Assert.Contains(session.Screen.Toasts, t => t.IndexOf("wi-fi", StringComparison.OrdinalIgnoreCase) >= 0);
 
             session.Do("network wifi");
             session.Until(() => batch.Finished, "the upload on Wi-Fi");
@@ -138,13 +139,14 @@ namespace BinderApp.Tests
             File.WriteAllBytes(Path.Combine(leftover.FullName, "image1.jpg"), new byte[1]);
 
             var second = new Session(data: first.Data).SignedIn();
-            second.Loop.Invoke(() =>
+            second.Loop.Invoke(async () =>
             {
                 ImageFileHelper.DeleteTempFolders();
-                Session.Settings.DatabaseHelper.LoadPendingTransactions().Wait();
-                ServerController.UploadRecentPendingItems();
+                await Session.Settings.DatabaseHelper.LoadPendingTransactions();
+                await ServerController.UploadRecentPendingItems();
             });
-            Assert.False(leftover.Exists && Directory.Exists(leftover.FullName));
+            second.Until(() => Session.Settings.TransactionUploadList.Any(b => b.Identifier == identifier), "the rebuilt batch");
+            Assert.False(Directory.Exists(leftover.FullName));
             var batch = Session.Settings.TransactionUploadList.Single(b => b.Identifier == identifier);
             second.Until(() => batch.Finished, "the rebuilt batch uploaded");
             Assert.Contains("image1.jpg", Stored(batch.Transaction.TransactionGuid));
