@@ -100,7 +100,9 @@ namespace BinderApp.Tests
                 int minute = DateTime.Now.Minute;
                 session.Loop.Invoke(() => MessagingCenter.Send((ContentPage)App.NavigationPage.CurrentPage, "PopToRoot"));
                 session.Settle();
-                picked = new Random(minute).Next(4) == 3 && DateTime.Now.Minute == minute;
+                if (DateTime.Now.Minute != minute)
+                    return;
+                picked = new Random(minute).Next(4) == 3;
                 if (!picked)
                     Assert.Null(session.Alert);
             }
