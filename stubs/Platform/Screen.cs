@@ -237,7 +237,7 @@ namespace FormsPlatform
             if (page.Parent is NavigationPage)
                 foreach (var item in page.ToolbarItems)
                     Add(text, "toolbar", ItemName(item), item, () => ((IMenuItemController)item).Activate());
-            Walk(page, text, 1);
+            Walk(page, text);
             foreach (var dialog in dialogs.Take(1))
             {
                 text.AppendLine($"  ** alert: {dialog.Title} | {dialog.Message}".Replace("\n", " "));
@@ -261,7 +261,7 @@ namespace FormsPlatform
             text.AppendLine($"  [{control.Number}] {kind} \"{label}\"{state}");
         }
 
-        private void Walk(Element element, StringBuilder text, int depth)
+        private void Walk(Element element, StringBuilder text)
         {
             if (element is VisualElement visual && !visual.IsVisible)
                 return;
@@ -298,7 +298,7 @@ namespace FormsPlatform
                     return;
                 case CollectionView collection:
                     foreach (var view in Realize(collection))
-                        Walk(view, text, depth + 1);
+                        Walk(view, text);
                     return;
                 case CarouselViewControl carousel:
                     text.AppendLine($"  carousel: page {carousel.Position + 1} of {carousel.Count} (swipe left/right)");
@@ -314,7 +314,7 @@ namespace FormsPlatform
                 Add(text, "tap", label, element, () => taps.ForEach(t => t.SendTapped((View)element)));
             }
             foreach (var child in ((IElementController)element).LogicalChildren.ToList())
-                Walk(child, text, depth + 1);
+                Walk(child, text);
         }
 
         private IEnumerable<View> Realize(CollectionView collection)
