@@ -46,7 +46,13 @@ namespace BinderApp.Host
             DependencyService.RegisterSingleton<IToastMessage>(new ToastMessage(Screen));
             DependencyService.RegisterSingleton<IGravitySensor>(new GravitySensor());
             DependencyService.RegisterSingleton<IPicturePicker>(new PicturePicker(Screen));
-            DependencyService.RegisterSingleton<IUploadService>(new UploadService());
+            if (RuntimePlatform == Device.iOS)
+            {
+                DependencyService.Register<IUploadItemJob, UploadItemJob>();
+                DependencyService.Register<IEndpointTest, EndpointTest>();
+            }
+            else
+                DependencyService.RegisterSingleton<IUploadService>(new UploadService());
             Screen.RegisterRenderer<CameraPreview>(CameraRenderer.Render);
 
             var app = new App();

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using BinderApp.CustomControls;
@@ -8,6 +10,8 @@ using BinderApp.Helpers;
 using BinderApp.Interfaces;
 using BinderApp.Models;
 using FormsPlatform;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using PhotoApp.Interfaces;
 using Xamarin.Forms;
 
@@ -166,6 +170,90 @@ namespace BinderApp.Host
             var batch = TransactionUpload.PrepareTransaction(transactionID.SerializeTransaction());
             batch.LoadItems();
             processor.Push(batch, CancellationToken.None);
+        }
+    }
+
+    /// <summary>
+    /// The iOS background upload session for one file; an HttpClient stands in for the session. It
+    /// uploads as ServerController.UploadImage does, reports the item's statuses, and completes
+    /// CurrentTask: false on a failure, so that the UploadProcessor tries again.
+    /// </summary>
+    class UploadItemJob : IUploadItemJob
+    {
+        TransactionUpdateInfo info;
+
+        public Task<bool> CurrentTask { get; set; }
+
+        public void SetInfo(TransactionUpdateInfo transactionUpdateInfo)
+        {
+            info = transactionUpdateInfo;
+            CurrentTask = info.TaskCompletionSource.Task;
+        }
+
+        public void Start()
+        {
+            var started = info;
+            Task.Run(() => Upload(started));
+        }
+
+        public void Reset()
+        {
+            info = null;
+            CurrentTask = null;
+        }
+
+        public void StartBackgroundSession(Action uploadPendingItems)
+        {
+            uploadPendingItems();
+        }
+
+        static async Task Upload(TransactionUpdateInfo info)
+        {
+            var settings = GlobalSettings.Instance;
+            settings.UpdateUploadItemStatus(info.Identifier, info.ImageName, Status.Uploading);
+            var status = Status.Failed;
+            try
+            {
+                var bytes = File.ReadAllBytes(info.FileName);
+                info.PictureSize = (bytes.Length / 1048576.0f).ToString("0.00");
+                var client = NetworkHelper.Client.CreateClient("upload");
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Calratix", "username=" + settings.SignedUser.Username + ";password=" + settings.SignedUser.Password);
+                var content = new MultipartFormDataContent
+                {
+                    { new ByteArrayContent(bytes), "attachmentFile", info.ImageName + Path.GetExtension(info.FileName) },
+                    { new StringContent(info.SearchString), "searchString" }
+                };
+                var response = await client.PostAsync(info.Url + "attachment/" + info.TransactionType + "/" + info.GUID, content);
+                info.ServerResponse = await response.Content.ReadAsStringAsync();
+                if (response.IsSuccessStatusCode)
+                {
+                    var answer = JObject.Parse(info.ServerResponse);
+                    if ((bool)answer["success"])
+                        status = Status.Success;
+                    else if ((string)answer["error"] == "notFound")
+                        status = Status.NotFound;
+                }
+            }
+            catch (Exception e) when (e is IOException || e is HttpRequestException || e is JsonException || e is TaskCanceledException)
+            {
+                info.ServerResponse = e.Message;
+            }
+
+            info.Status = status;
+            settings.UpdateUploadItemStatus(info.Identifier, info.ImageName, status);
+            if (status == Status.Success)
+                settings.UpdateUploadedImage(info, status);
+            // Completed after the status reaches the item, so a retry finds it no longer uploading.
+            Device.BeginInvokeOnMainThread(() => info.TaskCompletionSource.SetResult(status != Status.Failed));
+        }
+    }
+
+    /// <summary>An endpoint is usable when its ping answers "pong".</summary>
+    class EndpointTest : IEndpointTest
+    {
+        public async Task<bool> TestEndpoint(string url)
+        {
+            return await NetworkHelper.GetRequest(url, "ping", false) == "pong";
         }
     }
 
