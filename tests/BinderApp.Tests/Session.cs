@@ -30,7 +30,7 @@ namespace BinderApp.Tests
         public string Data { get; }
         public static string Attachments { get; } = Path.Combine(Path.GetTempPath(), "binder-test-attachments-" + Guid.NewGuid().ToString("N"));
 
-        public Session(Action<string> before = null, string data = null)
+        public Session(Action<string> before = null, string data = null, string platform = Device.Android)
         {
             _ = serverPort.Value;
             typeof(MessagingCenter).GetMethod("ClearSubscribers", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
@@ -41,7 +41,7 @@ namespace BinderApp.Tests
             Data = data ?? Path.Combine(Path.GetTempPath(), "binder-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Data);
             before?.Invoke(Data);
-            Phone = Phone.Start(Data);
+            Phone = Phone.Start(Data, platform);
             Settle();
         }
 

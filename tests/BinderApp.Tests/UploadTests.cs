@@ -14,7 +14,7 @@ namespace BinderApp.Tests
     public class UploadTests
     {
         /// <summary>Submits the pictures on the camera page and comes back to the main page.</summary>
-        static TransactionUpload Submit(Session session)
+        internal static TransactionUpload Submit(Session session)
         {
             session.Describe();
             session.Do("tap submit_icon.png");
@@ -26,10 +26,10 @@ namespace BinderApp.Tests
             return Session.Settings.TransactionUploadList[0];
         }
 
-        static string[] Stored(string guid)
+        internal static string[] Stored(string guid, string pattern = "*.jpg")
         {
             var folder = Path.Combine(Session.Attachments, "12345", guid);
-            return Directory.Exists(folder) ? Directory.GetFiles(folder, "*.jpg").Select(Path.GetFileName).OrderBy(f => f).ToArray() : new string[0];
+            return Directory.Exists(folder) ? Directory.GetFiles(folder, pattern).Select(Path.GetFileName).OrderBy(f => f).ToArray() : new string[0];
         }
 
         [Fact]
@@ -122,10 +122,9 @@ namespace BinderApp.Tests
             session.Until(() => batch.Finished, "the upload on Wi-Fi");
         }
 
-        [Fact]
-        public void PendingBatchesAreRebuiltAfterSignIn()
+        /// <summary>Leaves one picture's batch waiting for Wi-Fi, submitted on cellular with uploads on Wi-Fi only.</summary>
+        internal static string WaitingBatch(Session first)
         {
-            var first = new Session().SignedIn();
             first.Loop.Invoke(() => { Session.Settings.DatabaseHelper.AppConfigurations.UseWifiForUploads = true; Session.Settings.DatabaseHelper.UpdateConfig(); });
             first.Do("network cellular");
             PictureTests.AtCamera(1, first);
@@ -134,7 +133,14 @@ namespace BinderApp.Tests
             first.Until(() => first.Alert != null, "the Wi-Fi offer");
             first.Do("answer Cancel");
             first.Until(() => first.Shown is MainPage && Session.Settings.TransactionUploadList.Count > 0, "the waiting batch");
-            var identifier = Session.Settings.TransactionUploadList[0].Identifier;
+            return Session.Settings.TransactionUploadList[0].Identifier;
+        }
+
+        [Fact]
+        public void PendingBatchesAreRebuiltAfterSignIn()
+        {
+            var first = new Session().SignedIn();
+            var identifier = WaitingBatch(first);
             var leftover = Directory.CreateDirectory(Path.Combine(Session.Settings.UploadPictureFolder, Guid.NewGuid().ToString()));
             File.WriteAllBytes(Path.Combine(leftover.FullName, "image1.jpg"), new byte[1]);
 
