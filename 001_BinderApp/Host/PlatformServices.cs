@@ -10,7 +10,6 @@ using BinderApp.Helpers;
 using BinderApp.Interfaces;
 using BinderApp.Models;
 using FormsPlatform;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PhotoApp.Interfaces;
 using Xamarin.Forms;
@@ -234,7 +233,7 @@ namespace BinderApp.Host
                         status = Status.NotFound;
                 }
             }
-            catch (Exception e) when (e is IOException || e is HttpRequestException || e is JsonException || e is TaskCanceledException)
+            catch (Exception e)
             {
                 info.ServerResponse = e.Message;
             }
