@@ -16,11 +16,7 @@ namespace BinderApp.Tests
         {
             var session = new Session(data: data, platform: Device.iOS);
             session.Do("network " + network);
-            session.Do("type 1 12345");
-            session.Do("enter");
-            session.Until(() => session.Screen.Dialog != null, "the company found alert");
-            session.Do("answer Continue");
-            return session.SignedIn();
+            return session.Connect().SignedIn();
         }
 
         [Fact]

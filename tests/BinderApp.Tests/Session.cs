@@ -80,6 +80,16 @@ namespace BinderApp.Tests
         public Page Shown => Loop.Invoke(Screen.ShownPage);
         public Dialog Alert => Loop.Invoke(() => Screen.Dialog);
 
+        /// <summary>Finds Acme Freight on the Network ID page and goes on to sign in.</summary>
+        public Session Connect()
+        {
+            Do("type 1 12345");
+            Do("enter");
+            Until(() => Screen.Dialog != null, "the company found alert");
+            Do("answer Continue");
+            return this;
+        }
+
         /// <summary>
         /// Begins behind the licence check: what a licence for Acme Freight would have given alice,
         /// her folders made by the platform, and the sign-in modal closed.

@@ -72,11 +72,7 @@ namespace BinderApp.Tests
         [Fact]
         public void SignInChecksFieldsCredentialsAndTheLicence()
         {
-            var session = new Session();
-            session.Do("type 1 12345");
-            session.Do("enter");
-            session.Until(() => session.Screen.Dialog != null, "the company found alert");
-            session.Do("answer Continue");
+            var session = new Session().Connect();
 
             session.Do("tap Sign in");
             Assert.Contains("Enter User Account Login", session.Alert.Message);

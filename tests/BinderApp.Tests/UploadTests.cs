@@ -106,14 +106,8 @@ namespace BinderApp.Tests
             session.Phone.Back();
             session.Settle();
 
-            session.Do("network cellular");
-            PictureTests.AtCamera(1, session);
-            session.Do("tap submit_icon.png");
-            session.Do("answer Yes");
-            session.Until(() => session.Alert != null, "the Wi-Fi offer");
-            session.Do("answer Cancel");
-            session.Until(() => session.Shown is MainPage && Session.Settings.TransactionUploadList.Count > 0, "the main page");
-            var batch = Session.Settings.TransactionUploadList[0];
+            var identifier = WaitingBatch(session);
+            var batch = Session.Settings.TransactionUploadList.Single(b => b.Identifier == identifier);
             Assert.True(batch.WaitingForConnection);
             Assert.Equal("Pending", batch.UploadStatus);
             Assert.Contains(session.Screen.Toasts, t => t.IndexOf("wi-fi", StringComparison.OrdinalIgnoreCase) >= 0);
