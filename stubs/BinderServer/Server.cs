@@ -124,7 +124,6 @@ namespace BinderServer
                 var folder = Directory.CreateDirectory(Path.Combine(attachments, networkId, guid));
                 using (var stored = File.Create(Path.Combine(folder.FullName, Path.GetFileName(file.FileName))))
                     await file.CopyToAsync(stored);
-                File.WriteAllText(Path.Combine(folder.FullName, Path.GetFileName(file.FileName) + ".search"), form["searchString"].ToString());
                 return Results.Json(new { success = true });
             });
 

@@ -15,10 +15,12 @@ namespace BinderApp.Tests
         [Fact]
         public void MenuShowsTheMonthCountAndOpensItsPages()
         {
-            var session = new Session().SignedIn();
-            var stored = Directory.CreateDirectory(Path.Combine(Session.Attachments, "12345", "menu-test"));
-            File.WriteAllBytes(Path.Combine(stored.FullName, "image1.jpg"), new byte[1]);
-            int total = Directory.GetFiles(Path.Combine(Session.Attachments, "12345"), "*", SearchOption.AllDirectories).Length;
+            if (Directory.Exists(Path.Combine(Session.Attachments, "12345")))
+                Directory.Delete(Path.Combine(Session.Attachments, "12345"), true);
+            var session = PictureTests.AtCamera(2);
+            var batch = UploadTests.Submit(session);
+            session.Until(() => batch.Finished, "the batch to finish");
+            const int total = 2;
 
             var screen = session.Do("menu");
             Assert.IsType<MenuPage>(session.Shown);
