@@ -54,6 +54,8 @@ namespace BinderApp.Host
             else
                 DependencyService.RegisterSingleton<IUploadService>(new UploadService());
             Screen.RegisterRenderer<CameraPreview>(CameraRenderer.Render);
+            Launcher.Opening += uri => Screen.Notice("the browser opens " + uri);
+            Plugin.StoreReview.CrossStoreReview.Current.Opening += Screen.Notice;
 
             var app = new App();
             Screen.Show(app);

@@ -1,6 +1,6 @@
 // Stand-ins for Plugin.Permissions and Plugin.StoreReview (not served). Permissions: the device keeps
 // a status per permission and answers a request with DeviceAnswer, which a test or typed command
-// may set. StoreReview: records what it was asked and shows nothing.
+// may set. StoreReview: records what it was asked and tells the platform what it would show.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -93,14 +93,19 @@ namespace Plugin.StoreReview
         public int ReviewsRequested { get; private set; }
         public List<string> StorePagesOpened { get; } = new List<string>();
 
+        /// <summary>What the store shows: the review prompt or its review page.</summary>
+        public event Action<string> Opening;
+
         public void RequestReview()
         {
             ReviewsRequested++;
+            Opening?.Invoke("a review is requested");
         }
 
         public void OpenStoreReviewPage(string appId)
         {
             StorePagesOpened.Add(appId);
+            Opening?.Invoke("the store's review page opens for " + appId);
         }
     }
 

@@ -93,10 +93,15 @@ namespace FormsPlatform
         public void Toast(string text)
         {
             lock (Toasts)
-            {
                 Toasts.Add(text);
-                newToasts.Add(text);
-            }
+            Notice("toast: " + text);
+        }
+
+        /// <summary>One line the platform shows over the app: a toast, the browser or the store opening.</summary>
+        public void Notice(string line)
+        {
+            lock (Toasts)
+                newToasts.Add(line);
             Changed?.Invoke();
         }
 
@@ -248,7 +253,7 @@ namespace FormsPlatform
             lock (Toasts)
             {
                 foreach (var toast in newToasts)
-                    text.AppendLine("  ~~ toast: " + toast);
+                    text.AppendLine("  ~~ " + toast);
                 newToasts.Clear();
             }
             return text.ToString();

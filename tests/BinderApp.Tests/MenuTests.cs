@@ -49,7 +49,7 @@ namespace BinderApp.Tests
             Assert.Contains("(focused)", session.Describe());
 
             session.Do("menu");
-            session.Do("tap leave feedback");
+            Assert.Contains("the browser opens https://feedback.example/forums/909826-binder", session.Do("tap leave feedback"));
             Assert.Equal("https://feedback.example/forums/909826-binder", Xamarin.Essentials.Launcher.Opened.Last().ToString());
         }
 
@@ -111,7 +111,7 @@ namespace BinderApp.Tests
             if (!picked)
                 return;
             Assert.Equal("Leave feedback", session.Alert.Title);
-            session.Do("answer Yes, I am");
+            Assert.Contains("the store's review page opens for com.calratix.binder", session.Do("answer Yes, I am"));
             Assert.Contains("com.calratix.binder", Plugin.StoreReview.CrossStoreReview.Current.StorePagesOpened);
             session.Until(() => Session.Settings.DatabaseHelper.AppConfigurations.LastReviewDate > DateTime.Now.AddMinutes(-1), "the review date stored");
 
