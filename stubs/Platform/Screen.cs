@@ -43,7 +43,7 @@ namespace FormsPlatform
         private readonly Dictionary<Type, Action<VisualElement>> renderers = new Dictionary<Type, Action<VisualElement>>();
         private readonly ConditionalWeakTable<Element, object> hooked = new ConditionalWeakTable<Element, object>();
         private readonly ConditionalWeakTable<CollectionView, Dictionary<object, View>> realized = new ConditionalWeakTable<CollectionView, Dictionary<object, View>>();
-        private readonly List<string> newToasts = new List<string>();
+        private readonly List<string> newNotices = new List<string>();
         private VisualElement focused;
         private Application app;
 
@@ -101,7 +101,7 @@ namespace FormsPlatform
         public void Notice(string line)
         {
             lock (Toasts)
-                newToasts.Add(line);
+                newNotices.Add(line);
             Changed?.Invoke();
         }
 
@@ -252,9 +252,9 @@ namespace FormsPlatform
                 text.AppendLine("  ** the gallery is open: pick a file (or pick nothing to cancel)");
             lock (Toasts)
             {
-                foreach (var toast in newToasts)
-                    text.AppendLine("  ~~ " + toast);
-                newToasts.Clear();
+                foreach (var notice in newNotices)
+                    text.AppendLine("  ~~ " + notice);
+                newNotices.Clear();
             }
             return text.ToString();
         }
