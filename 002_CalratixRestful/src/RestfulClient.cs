@@ -3,6 +3,7 @@ namespace Calratix.Restful
     using System.Net;
     using System.Net.Http;
     using System.Text;
+    using System.Threading.Tasks;
     using Calratix.Serialization.Tools;
 
     public abstract class RestfulClient
@@ -24,15 +25,23 @@ namespace Calratix.Restful
             })
             .ContinueWith((responseTask) =>
             {
+                if (responseTask.Status != TaskStatus.RanToCompletion)
+                {
+                    TrackError($"Request failed: {responseTask.Exception?.GetBaseException().Message ?? "canceled"}");
+                    return;
+                }
+
                 // Any status but 202 Accepted is reported, including 200 and 204.
                 if (responseTask.Result.StatusCode != HttpStatusCode.Accepted)
                 {
                     TrackError($"Status code: {responseTask.Result.StatusCode}");
                 }
+                responseTask.Result.RequestMessage?.Dispose();
+                responseTask.Result.Dispose();
             });
 
-            // True means only that the request was started; the reply status reaches TrackError
-            // and never the caller.
+            // True means only that the request was started; the reply status, or the failure to
+            // send, reaches TrackError and never the caller.
             return true;
         }
 

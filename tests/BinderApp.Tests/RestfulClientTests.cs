@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Threading;
 using Calratix.Restful;
 using Xunit;
@@ -12,7 +14,7 @@ namespace BinderApp.Tests
         class ResultsClient : RestfulClient
         {
             public List<string> Errors { get; } = new List<string>();
-            public ResultsClient() : base(new HttpClient { BaseAddress = new Uri("http://clio.calratix.example/") }) { }
+            public ResultsClient(HttpClient client = null) : base(client ?? new HttpClient { BaseAddress = new Uri("http://clio.calratix.example/") }) { }
             public override void TrackError(string error) => Errors.Add(error);
         }
 
@@ -40,6 +42,14 @@ namespace BinderApp.Tests
             Assert.False(client.Post<IDisposable>("results", new System.IO.MemoryStream()));
             Thread.Sleep(300);
             Assert.Equal(before, BinderServer.Server.ClioResults.Count);
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var closed = new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/");
+            listener.Stop();
+            var offline = new ResultsClient(new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = closed });
+            Assert.True(offline.Post("results", new Note { Text = "unsent" }));
+            Assert.True(SpinWait.SpinUntil(() => offline.Errors.Count > 0, 10000), "the failed send reaches TrackError");
         }
     }
 }
