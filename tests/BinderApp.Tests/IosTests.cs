@@ -94,6 +94,8 @@ namespace BinderApp.Tests
         {
             var first = Connected("cellular");
             var identifier = UploadTests.WaitingBatch(first);
+            // The first run ends: its app no longer resumes the batch when the next one turns Wi-Fi on.
+            first.Loop.Invoke(() => Session.Settings.IsUserLoggedIn = false);
 
             var second = Connected(data: first.Data);
             second.Loop.Invoke(async () =>

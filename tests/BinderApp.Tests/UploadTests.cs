@@ -92,6 +92,7 @@ namespace BinderApp.Tests
             Assert.DoesNotContain("row", session.Describe());
             Assert.Empty(Session.Settings.TransactionUploadList);
             Assert.Null(Session.Settings.DatabaseHelper.GetTransactionUploadById(batch.Identifier).Result);
+            Session.Settings.UpdateUploadItemStatus(batch.Identifier, batch.TransactionUploadItemList[0].ImageName, Status.Failed);
         }
 
         [Fact]
@@ -137,6 +138,8 @@ namespace BinderApp.Tests
             var identifier = WaitingBatch(first);
             var leftover = Directory.CreateDirectory(Path.Combine(Session.Settings.UploadPictureFolder, Guid.NewGuid().ToString()));
             File.WriteAllBytes(Path.Combine(leftover.FullName, "image1.jpg"), new byte[1]);
+            // The first run ends: its app no longer resumes the batch when the next one turns Wi-Fi on.
+            first.Loop.Invoke(() => Session.Settings.IsUserLoggedIn = false);
 
             var second = new Session(data: first.Data).SignedIn();
             second.Loop.Invoke(async () =>

@@ -171,7 +171,7 @@ namespace BinderApp.Helpers
                 {
                     var transaction = TransactionUploadList.FirstOrDefault(x => x.Identifier == id);
 
-                    var item = transaction.TransactionUploadItemList.FirstOrDefault(x => x.ImageName == imageName);
+                    var item = transaction?.TransactionUploadItemList.FirstOrDefault(x => x.ImageName == imageName);
 
                     if (item == null) return;
 
