@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
 using BinderApp.Helpers;
 using BinderApp.Models;
 using BinderApp.Views;
@@ -153,6 +155,38 @@ namespace BinderApp.Tests
             var batch = Session.Settings.TransactionUploadList.Single(b => b.Identifier == identifier);
             second.Until(() => batch.Finished, "the rebuilt batch uploaded");
             Assert.Contains("image1.jpg", Stored(batch.Transaction.TransactionGuid));
+        }
+
+        [Fact]
+        public void ProcessorCountsRunningUploadsAndGoesOnPastAFailedStart()
+        {
+            new Session();
+            var processor = new UploadProcessor();
+            var upload = new TaskCompletionSource<bool>();
+            int starts = 0;
+            var batch = new TransactionUpload();
+            var running = new TransactionUploadItem(() => Interlocked.Increment(ref starts) == 1 ? upload.Task : Task.FromResult(true));
+            batch.TransactionUploadItemList.Add(running);
+            processor.Push(batch, CancellationToken.None);
+            Assert.True(SpinWait.SpinUntil(() => starts == 1, 10000));
+            Assert.True(processor.Uploading);
+
+            Assert.False(running.UploadTask.IsCompleted);
+            running.Reset();
+            running.Start();
+            Assert.Same(upload.Task, running.UploadTask);
+            upload.SetResult(true);
+            Assert.True(SpinWait.SpinUntil(() => !processor.Uploading, 10000));
+
+            var broken = new TransactionUpload();
+            for (int i = 0; i < 10; i++)
+                broken.TransactionUploadItemList.Add(new TransactionUploadItem(() => throw new IOException("no file")));
+            processor.Push(broken, CancellationToken.None);
+            var next = new TransactionUpload();
+            next.TransactionUploadItemList.Add(new TransactionUploadItem(() => { Interlocked.Increment(ref starts); return Task.FromResult(true); }));
+            processor.Push(next, CancellationToken.None);
+            Assert.True(SpinWait.SpinUntil(() => starts == 2, 10000), "the upload after ten failed starts");
+            processor.Stop();
         }
 
         [Fact]

@@ -21,10 +21,11 @@ namespace BinderApp.Helpers
         private static readonly TimeSpan _delay = TimeSpan.FromMilliseconds(100);
         private static readonly int _maxWorkingSet = 10;
         private static readonly int _maxRetries = 3;
+        private int _running;
 
         public bool Uploading {
             get {
-                return _uploads.Count != 0;
+                return _uploads.Count != 0 || _running != 0;
             }
         }
 
@@ -58,21 +59,32 @@ namespace BinderApp.Helpers
             {
                 foreach (var upload in _uploads.GetConsumingEnumerable())
                 {
+                    Interlocked.Increment(ref _running);
                     await CanContinue(upload);
-                    upload.Item.Start();
-                    upload.Item.UploadTask.ContinueWith(t =>
+                    try
+                    {
+                        upload.Item.Start();
+                        upload.Item.UploadTask.ContinueWith(t =>
+                        {
+                            _throttler.Release();
+                            if (!t.Result && upload.Retries < _maxRetries)
+                            {
+                                upload.Retries += 1;
+                                upload.Item.Reset();
+                                _uploads.Add(upload);
+                            } else if (!t.Result && upload.Retries >= _maxRetries)
+                            {
+                                GlobalSettings.Instance.UpdateUploadItemStatus(upload.Item.ParentIdentifier, upload.Item.ImageName, Status.Failed);
+                            }
+                            Interlocked.Decrement(ref _running);
+                        });
+                    }
+                    catch (Exception)
                     {
                         _throttler.Release();
-                        if (!t.Result && upload.Retries < _maxRetries)
-                        {
-                            upload.Retries += 1;
-                            upload.Item.Reset();
-                            _uploads.Add(upload);
-                        } else if (!t.Result && upload.Retries >= _maxRetries)
-                        {
-                            GlobalSettings.Instance.UpdateUploadItemStatus(upload.Item.ParentIdentifier, upload.Item.ImageName, Status.Failed);
-                        }
-                    });
+                        GlobalSettings.Instance.UpdateUploadItemStatus(upload.Item.ParentIdentifier, upload.Item.ImageName, Status.Failed);
+                        Interlocked.Decrement(ref _running);
+                    }
                 }
             }
             catch (Exception )

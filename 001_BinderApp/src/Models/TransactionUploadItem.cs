@@ -69,9 +69,9 @@ namespace BinderApp.Models
         }
 
         /// <summary>
-        /// Ignored while uploading or while the task is running. Otherwise the status goes back to
-        /// WaitingToStart and a new unstarted task replaces the old one, since a Task can be
-        /// started only once.
+        /// Ignored while uploading, or while the task or the upload it returned is running. Otherwise
+        /// the status goes back to WaitingToStart and a new unstarted task replaces the old one,
+        /// since a Task can be started only once.
         /// </summary>
         public void Reset()
         {
@@ -85,7 +85,7 @@ namespace BinderApp.Models
             }
             else
             {
-                if (_job != null && _job.Status == TaskStatus.Running)
+                if (_job != null && (_job.Status == TaskStatus.Running || _job.Status == TaskStatus.RanToCompletion && !_job.Result.IsCompleted))
                     return;
 
                 Status = Status.WaitingToStart;
@@ -109,7 +109,7 @@ namespace BinderApp.Models
                     _uploadItemJob.Start();
                 }
             }
-            else if (_job.Status != TaskStatus.Running)
+            else if (_job.Status == TaskStatus.Created)
                 _job.Start();
         }
 
