@@ -38,7 +38,7 @@ namespace BinderApp.Models
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return TransactionGuid?.GetHashCode() ?? 0;
         }
     }
 }

@@ -189,7 +189,7 @@ namespace BinderApp.Models
         {
             Identifier = Guid.NewGuid().ToString();
             TimeStamp = DateTime.Now;
-            Transaction = GlobalSettings.Instance.SelectedTransaction;
+            Transaction = transaction;
             NetworkId = GlobalSettings.Instance.NetworkID;
             TransactionUploadItemList = new List<TransactionUploadItem>();
             UploadFiles = new List<string>();
