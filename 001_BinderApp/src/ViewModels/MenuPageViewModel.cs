@@ -9,8 +9,7 @@ using Xamarin.Forms;
 namespace BinderApp.ViewModels
 {
     /// <summary>
-    /// Commands for the side menu entries. Navigation must be set before Upload or Settings runs,
-    /// since both read its ModalStack.
+    /// Commands for the side menu entries.
     /// </summary>
     public class MenuPageViewModel
     {
@@ -38,9 +37,9 @@ namespace BinderApp.ViewModels
 
         private async void Upload()
         {
-            // A LogPage is pushed only when none is already on the modal stack. The menu is closed
-            // first so the page shows in the detail area.
-            var logPage = Navigation.ModalStack.Any(x => x is Views.LogPage);
+            // A LogPage is pushed only when none is already on the detail's stack. The menu is
+            // closed first so the page shows in the detail area.
+            var logPage = App.RootPage.Detail.Navigation.NavigationStack.Any(x => x is Views.LogPage);
             if (!logPage)
             {
                 App.RootPage.IsPresented = false;
@@ -82,7 +81,7 @@ namespace BinderApp.ViewModels
         private async void Settings()
         {
             // Same guard as Upload, applied to SettingsPage.
-            var SettingsPageActive = Navigation.ModalStack.Any(x => x is Views.SettingsPage);
+            var SettingsPageActive = App.RootPage.Detail.Navigation.NavigationStack.Any(x => x is Views.SettingsPage);
             if (!SettingsPageActive)
             {
                 App.RootPage.IsPresented = false;

@@ -198,10 +198,13 @@ namespace BinderApp.Views
 
                     }
 
-                    // The date is stored whenever the random check passes, on both platforms, even
-                    // if no prompt was shown, so the 30-day window restarts each time.
-                    GlobalSettings.Instance.DatabaseHelper.AppConfigurations.LastReviewDate = DateTime.Now;
-                    GlobalSettings.Instance.DatabaseHelper.UpdateConfig();
+                    // The date is stored only when a review was asked for, so the 30-day window
+                    // restarts from the last prompt.
+                    if (askForReview || Device.RuntimePlatform == "iOS")
+                    {
+                        GlobalSettings.Instance.DatabaseHelper.AppConfigurations.LastReviewDate = DateTime.Now;
+                        GlobalSettings.Instance.DatabaseHelper.UpdateConfig();
+                    }
 
                 }
             });
@@ -273,6 +276,7 @@ namespace BinderApp.Views
                 {
                     await OpenCamera();
                     IsBusy = false;
+                    WHItemsListView.SelectedItem = null;
                     return;
                 }
             }

@@ -89,8 +89,8 @@ namespace BinderApp.Views
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            // The handler is added on every appearance and never removed, so each extra appearance
-            // adds another subscription.
+            // Removed before it is added, so however often the page appears it holds one subscription.
+            App.RootPage.IsPresentedChanged -= IsPresentedChanged;
             App.RootPage.IsPresentedChanged += IsPresentedChanged;
         }
     }
