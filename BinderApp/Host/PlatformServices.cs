@@ -26,9 +26,9 @@ namespace BinderApp.Host
             this.dataFolder = dataFolder;
         }
 
-        public string GetDatabasePath(string path)
+        public string GetDatabasePath(string fileName)
         {
-            return Path.Combine(dataFolder, path);
+            return Path.Combine(dataFolder, fileName);
         }
     }
 
@@ -164,9 +164,9 @@ namespace BinderApp.Host
             processor = processor ?? new UploadProcessor();
         }
 
-        public void PushTransaction(TransactionUpload transactionID)
+        public void PushTransaction(TransactionUpload transaction)
         {
-            var batch = TransactionUpload.PrepareTransaction(transactionID.SerializeTransaction());
+            var batch = TransactionUpload.PrepareTransaction(transaction.SerializeTransaction());
             batch.LoadItems();
             processor.Push(batch, CancellationToken.None);
         }

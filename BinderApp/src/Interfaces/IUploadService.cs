@@ -11,6 +11,6 @@ namespace BinderApp.Interfaces
 
         void Start();
 
-        void PushTransaction(TransactionUpload transactionID);
+        void PushTransaction(TransactionUpload transaction);
     }
 }

@@ -162,14 +162,14 @@ namespace BinderApp.Models
             // Items that are Unknown or WaitingToStart are rebuilt as new items and moved after
             // the kept ones. Afterwards, UploadFiles holds only their original paths, even where
             // CreateNew swapped in a PDF path.
-            var itemPendings = TransactionUploadItemList.FindAll(x => x.Status == Status.Unknown || x.Status == Status.WaitingToStart);
+            var pendingItems = TransactionUploadItemList.FindAll(x => x.Status == Status.Unknown || x.Status == Status.WaitingToStart);
             TransactionUploadItemList = TransactionUploadItemList.FindAll(x => x.Status != Status.Unknown && x.Status != Status.WaitingToStart);
             UploadFiles.Clear();
 
-            foreach (var unknownItem in itemPendings)
+            foreach (var pendingItem in pendingItems)
             {
-                TransactionUploadItemList.Add(TransactionUploadItem.CreateNew(unknownItem.Path,this, true));
-                UploadFiles.Add(unknownItem.Path);
+                TransactionUploadItemList.Add(TransactionUploadItem.CreateNew(pendingItem.Path,this, true));
+                UploadFiles.Add(pendingItem.Path);
             }
         }
 

@@ -81,8 +81,8 @@ namespace BinderApp.ViewModels
         private async void Settings()
         {
             // Same guard as Upload, applied to SettingsPage.
-            var SettingsPageActive = App.RootPage.Detail.Navigation.NavigationStack.Any(x => x is Views.SettingsPage);
-            if (!SettingsPageActive)
+            var settingsPageActive = App.RootPage.Detail.Navigation.NavigationStack.Any(x => x is Views.SettingsPage);
+            if (!settingsPageActive)
             {
                 App.RootPage.IsPresented = false;
 

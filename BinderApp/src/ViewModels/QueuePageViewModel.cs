@@ -17,8 +17,8 @@ namespace BinderApp.ViewModels
 
         public void DeselectItems()
         {
-            foreach (var TransQueueItem in TransactionQueueItem)
-                TransQueueItem.IsSelected = false;
+            foreach (var item in TransactionQueueItem)
+                item.IsSelected = false;
         }
 
         public QueuePageViewModel()

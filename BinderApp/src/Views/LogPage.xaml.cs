@@ -167,7 +167,7 @@ namespace BinderApp.Views
                     return;
                 }
                 //add
-                var confirmItem = new ToolbarItem
+                var toolbarItem = new ToolbarItem
                 {
                     
                     Order = ToolbarItemOrder.Primary,
@@ -178,9 +178,9 @@ namespace BinderApp.Views
                     Text = title
                 };
 
-                confirmItem.Clicked += clickEvent;
+                toolbarItem.Clicked += clickEvent;
 
-                ToolbarItems.Add(confirmItem);
+                ToolbarItems.Add(toolbarItem);
             }
             else
             {

@@ -114,8 +114,8 @@ namespace BinderApp.Views
 
             await PopupNavigation.Instance.PushAsync(new LoadingPage(AppResource.signing_in + "..."), true);
 
-            var IsUser = await ServerController.CheckCredentials();
-            if (IsUser)
+            var isUser = await ServerController.CheckCredentials();
+            if (isUser)
             {
                 GlobalSettings.Instance.IsUserLoggedIn = true;
 

@@ -79,11 +79,11 @@ namespace BinderApp.Views
 
         private async void OnDeleteButtonClicked(object sender, EventArgs e)
         {
-            var restult = await DisplayAlert(AppResource.confirm, 
+            var result = await DisplayAlert(AppResource.confirm, 
                 AppResource.msg_delete_picture, 
                 AppResource.delete, 
                 AppResource.cancel);
-            if (restult)
+            if (result)
             {
                 picturePageViewModel.RemovePicture(CarouselControl.Position);
             }

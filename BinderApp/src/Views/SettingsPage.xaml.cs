@@ -31,7 +31,7 @@ namespace BinderApp.Views
             fireEvent = true;
         }
 
-        private void OnSelectAllButtonClicked(object sender, EventArgs e)
+        private void OnWifiSwitchToggled(object sender, EventArgs e)
         {
             if (!fireEvent)
             {

@@ -2,6 +2,6 @@ namespace BinderApp.data
 {
     public interface ISQLite
     {
-        string GetDatabasePath(string path);
+        string GetDatabasePath(string fileName);
     }
 }
