@@ -57,7 +57,7 @@ namespace BinderApp
         {
             GlobalSettings.Instance = new GlobalSettings();
             GlobalSettings.Instance.Initialize(null);
-            if (Device.RuntimePlatform == "Android")
+            if (Device.RuntimePlatform == Device.Android)
             {
                 // The upload service is started here only on Android.
                 DependencyService.Get<IUploadService>().Start();
@@ -70,11 +70,11 @@ namespace BinderApp
             MenuPage menuPage = new MenuPage();
             //Home page will be our first page.
             //This will be the Detail page when the app starts
-            Color barBackground = Device.RuntimePlatform == "iOS" ? Color.FromRgb(0, 92, 127) : Color.White;
+            Color barBackground = Device.RuntimePlatform == Device.iOS ? Color.FromRgb(0, 92, 127) : Color.White;
             // iOS gets a blue bar with white text, other platforms a white bar with blue text.
             // These values are set directly, so they win over the NavigationPage style in
             // App.xaml.
-            Color barText = Device.RuntimePlatform == "iOS" ? Color.White : Color.FromRgb(0, 92, 127);
+            Color barText = Device.RuntimePlatform == Device.iOS ? Color.White : Color.FromRgb(0, 92, 127);
             NavigationPage = new NavigationPage(new MainPage()) { BarBackgroundColor = barBackground, BarTextColor = barText };
 
             //Construct and RootPage (MasterDetailPage)

@@ -126,7 +126,7 @@ namespace BinderApp.Helpers
             }
             else
             {
-                RunTimePlatform = "Android";
+                RunTimePlatform = Device.Android;
             }
 
             var service = new ServiceCollection();
@@ -140,7 +140,7 @@ namespace BinderApp.Helpers
             NetworkHelper.Client = client;
             Clio = new Calratix.Clio.ClioQueue(client);
 
-            Segment.Analytics.Initialize("YOUR_SEGMENT_WRITE_KEY");
+            Segment.Analytics.Initialize(Reporting.SegmentKey);
             if (!RunningFromService)
             {
                 DatabaseHelper = new DatabaseHelper(DependencyService);

@@ -72,7 +72,7 @@ namespace BinderApp.Helpers
 
             string pong;
 
-            if (Device.RuntimePlatform == "Android")
+            if (Device.RuntimePlatform == Device.Android)
             {
                 pong = await NetworkHelper.GetRequestFix(urlLocal.AbsoluteUri, "ping", false);
             }

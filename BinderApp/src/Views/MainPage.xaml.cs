@@ -164,7 +164,7 @@ namespace BinderApp.Views
                 {
                     // On iOS the native review prompt is requested directly; elsewhere the app
                     // asks first and opens the store page only on a yes.
-                    if (Device.RuntimePlatform == "iOS")
+                    if (Device.RuntimePlatform == Device.iOS)
                     {
                         Plugin.StoreReview.CrossStoreReview.Current.RequestReview();
                     } else
@@ -200,7 +200,7 @@ namespace BinderApp.Views
 
                     // The date is stored only when a review was asked for, so the 30-day window
                     // restarts from the last prompt.
-                    if (askForReview || Device.RuntimePlatform == "iOS")
+                    if (askForReview || Device.RuntimePlatform == Device.iOS)
                     {
                         GlobalSettings.Instance.DatabaseHelper.AppConfigurations.LastReviewDate = DateTime.Now;
                         GlobalSettings.Instance.DatabaseHelper.UpdateConfig();
@@ -283,7 +283,7 @@ namespace BinderApp.Views
 
             if (GlobalSettings.Instance.IsPaidVersion || GlobalSettings.Instance.PicturesTaken < GlobalSettings.Instance.PicturesAllowed)
             {
-                if (Device.RuntimePlatform == "iOS")
+                if (Device.RuntimePlatform == Device.iOS)
                 {
                     // On iOS a short delay before pushing the camera page gives the list selection
                     // time to settle.

@@ -255,7 +255,7 @@ namespace BinderApp.Views
             // Only iOS offers a choice between gallery and documents; other platforms always open
             // the gallery picker. Dismissing the sheet leaves result false and message empty, so
             // nothing happens.
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 string selection = await DisplayActionSheet(i18n.AppResource.attach_from, i18n.AppResource.cancel, null, i18n.AppResource.gallery, i18n.AppResource.documents);
 
