@@ -146,7 +146,7 @@ namespace BinderApp.Tests
             var second = new Session(data: first.Data).SignedIn();
             second.Loop.Invoke(async () =>
             {
-                ImageFileHelper.DeleteTempFolders();
+                ImageFileHelper.DeletePictureFolder();
                 await Session.Settings.DatabaseHelper.LoadPendingTransactions();
                 await ServerController.UploadRecentPendingItems();
             });

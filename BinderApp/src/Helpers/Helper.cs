@@ -162,22 +162,6 @@ namespace BinderApp.Helpers
                 }
             }
         }
-
-        public static void DeleteTempFolders()
-        {
-            var files = Directory.EnumerateFiles(GlobalSettings.Instance.LastPictureFolder);
-            foreach (var file in files)
-            {
-                try
-                {
-                    File.Delete(file);
-                }
-                catch (Exception)
-                {
-
-                }
-            }
-        }
     }
 
 

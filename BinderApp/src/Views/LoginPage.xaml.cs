@@ -173,7 +173,7 @@ namespace BinderApp.Views
 
                 DependencyService.Get<IFileHelper>().InitFolders(GlobalSettings.Instance.NetworkID);
 
-                ImageFileHelper.DeleteTempFolders();
+                ImageFileHelper.DeletePictureFolder();
 
                 await GlobalSettings.Instance.DatabaseHelper.LoadPendingTransactions();
 
