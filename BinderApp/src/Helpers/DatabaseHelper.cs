@@ -19,8 +19,7 @@ namespace BinderApp.Helpers
 
         public DatabaseHelper(string databasepath)
         {
-            string dbPath = databasepath;
-            conn = new SQLiteAsyncConnection(dbPath, true);
+            conn = new SQLiteAsyncConnection(databasepath, true);
         }
 
         public DatabaseHelper(IDependencyService dependencyService)

@@ -89,23 +89,21 @@ namespace BinderApp.Helpers
         public static List<string> GetImageList()
         {
             var directory = new DirectoryInfo(GlobalSettings.Instance.LastPictureFolder + "/");
-            var imageList = directory.GetFiles()
-                                     .Where(itm => itm.FullName.EndsWith(".jpg"))
-                                     .OrderBy(f => f.LastWriteTime)
-                                     .Select(x => x.FullName)
-                                     .ToList();
-            return imageList;
+            return directory.GetFiles()
+                            .Where(itm => itm.FullName.EndsWith(".jpg"))
+                            .OrderBy(f => f.LastWriteTime)
+                            .Select(x => x.FullName)
+                            .ToList();
         }
 
         public static List<string> GetImagesToUploadList()
         {
             var directory = new DirectoryInfo(GlobalSettings.Instance.LastPictureFolder + "/");
-            var imageList = directory.GetFiles()
-                                     .Where(itm => !itm.FullName.EndsWith(".jpg") && !itm.FullName.EndsWith(".pdf"))
-                                     .OrderBy(f => f.LastWriteTime)
-                                     .Select(x => x.FullName)
-                                     .ToList();
-            return imageList;
+            return directory.GetFiles()
+                            .Where(itm => !itm.FullName.EndsWith(".jpg") && !itm.FullName.EndsWith(".pdf"))
+                            .OrderBy(f => f.LastWriteTime)
+                            .Select(x => x.FullName)
+                            .ToList();
         }
 
         public static string GetFullPathWithoutExtension(string path)

@@ -110,8 +110,7 @@ namespace BinderApp.Helpers
             try 
             {
                 string result = await NetworkHelper.PostRequest(GlobalSettings.Instance.BinderEndPointUrl + "login", null);
-                bool success = (bool)JObject.Parse(result).GetValue("success");
-                return success;
+                return (bool)JObject.Parse(result).GetValue("success");
             } 
             catch (Exception) 
 			{

@@ -220,7 +220,7 @@ namespace BinderApp.Models
                 var imageName = System.IO.Path.GetFileNameWithoutExtension(filePath);
                 // The foreach variable is fresh on each pass, so every closure uploads its own
                 // file.
-                var t = new TransactionUploadItem(new Func<Task<bool>>(() => {
+                var t = new TransactionUploadItem(() => {
                     return UploadImage(new UploadJob()
                     {
                         Path = filePath,
@@ -231,7 +231,7 @@ namespace BinderApp.Models
                         TransactionNumber = Transaction.TransactionNumber,
                         SearchString = Transaction.TransactionNumber
                     });
-                }))
+                })
                 {
                     ParentIdentifier = Identifier,
                     GUID = Transaction.TransactionGuid,

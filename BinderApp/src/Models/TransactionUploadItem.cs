@@ -124,7 +124,7 @@ namespace BinderApp.Models
                 filePathTemp = Helper.GetFullPathWithoutExtension(filePath) + ".pdf";
 
             var imageName = System.IO.Path.GetFileNameWithoutExtension(filePath);
-            return new TransactionUploadItem(new Func<Task<bool>>(() => {
+            return new TransactionUploadItem(() => {
                 return ServerController.UploadImage(new ServerController.UploadJob()
                 {
                     Path = filePathTemp,
@@ -135,7 +135,7 @@ namespace BinderApp.Models
                     TransactionNumber = transactionUpload.Transaction.TransactionNumber,
                     SearchString = transactionUpload.Transaction.TransactionNumber
                 });
-            }))
+            })
             {
                 ParentIdentifier = transactionUpload.Identifier,
                 GUID = transactionUpload.Transaction.TransactionGuid,

@@ -16,9 +16,7 @@ namespace BinderApp.ViewModels
         /// </summary>
         public void FillItemList()
         {
-            var Pictures = Helper.GetImageList();
-
-            foreach (var item in Pictures)
+            foreach (var item in Helper.GetImageList())
             {
                 // IsPdf marks images that have a PDF beside them with the same base name.
                 bool pdfExist = File.Exists(Path.ChangeExtension(item,"pdf"));

@@ -95,9 +95,8 @@ namespace BinderApp.ViewModels
                 PicItems.Clear();
                 return true;
             }
-            catch(Exception ex)
+            catch(Exception)
             {
-                var message = ex.Message;
                 return false;
             }
         }

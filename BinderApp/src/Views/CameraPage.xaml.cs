@@ -116,7 +116,7 @@ namespace BinderApp.Views
 
             // Device landscape maps to 90 degrees, reverse landscape to -90, anything else to 0;
             // iOS then flips the sign.
-            cameraPageViewModel.Rotation = (int)orientation == (int)BinderApp.Models.Orientation.ReverseLandscape ? -90 : (int)orientation == (int)BinderApp.Models.Orientation.Landscape ? 90 : 0;
+            cameraPageViewModel.Rotation = orientation == BinderApp.Models.Orientation.ReverseLandscape ? -90 : orientation == BinderApp.Models.Orientation.Landscape ? 90 : 0;
             if (Device.RuntimePlatform == Device.iOS)
                 cameraPageViewModel.Rotation *= -1;
             picturesTaken.RotateTo(cameraPageViewModel.Rotation, 210);
@@ -317,7 +317,7 @@ namespace BinderApp.Views
                         { "Value", GlobalSettings.Instance.DatabaseHelper.AppConfigurations.UseWifiForUploads ? "Wifi" : "Cellular" },
                          { "Network type", GlobalSettings.Instance.ConnectivityManager.GetActiveNetworkProfile().ToString() }
 
-                    }); ;
+                    });
 
                 }
 

@@ -149,7 +149,7 @@ namespace BinderApp.Views
                 // while their upload runs.
                 if (selectedItem.UploadStatusEnum != Status.Uploading)
                 {
-                    selectedItem.IsSelected = !((TransactionUpload)lv.SelectedItem).IsSelected;
+                    selectedItem.IsSelected = !selectedItem.IsSelected;
                 }
             }
         }

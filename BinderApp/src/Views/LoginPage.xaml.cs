@@ -59,7 +59,7 @@ namespace BinderApp.Views
             }
             else
             {
-                if (((Entry)sender).Text == string.Empty)
+                if (entry.Text == string.Empty)
                     usernameText.IsVisible = false;
                 else
                     usernameText.IsVisible = true;
@@ -103,13 +103,11 @@ namespace BinderApp.Views
 
             IsBusy = true;
 
-            var user = new User()
+            GlobalSettings.Instance.SignedUser = new User()
             {
                 Username = usernameEntry.Text.ToLower().Trim(),
                 Password = Helper.GetHashSha256(passwordEntry.Text)
             };
-
-            GlobalSettings.Instance.SignedUser = user;
 
 
             await PopupNavigation.Instance.PushAsync(new LoadingPage(AppResource.signing_in + "..."), true);

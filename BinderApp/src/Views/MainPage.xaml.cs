@@ -148,9 +148,7 @@ namespace BinderApp.Views
             // so the SearchOptionSelected value set by the scan path is kept and the busy guard is
             // skipped.
             MessagingCenter.Subscribe<CustomScanPage, string>(this, "BarcodeRead", (item, text) => {
-                string trackingNumber = text;
-
-                transactionNumberEntry.Text = trackingNumber;
+                transactionNumberEntry.Text = text;
                 searchBarContainer.IsVisible = true;
 
                 OnSearchButtonClicked(null, null);

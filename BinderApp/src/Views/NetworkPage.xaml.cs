@@ -172,9 +172,7 @@ namespace BinderApp.Views
             // trims only one character per TextChanged pass.
             if (entry.Text.Length > 5)
             {
-                string tmp = entry.Text;
-                tmp = tmp.Remove(tmp.Length - 1);
-                entry.Text = tmp;
+                entry.Text = entry.Text.Remove(entry.Text.Length - 1);
             }
         }
 
