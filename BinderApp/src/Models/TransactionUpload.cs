@@ -220,7 +220,7 @@ namespace BinderApp.Models
                 var imageName = System.IO.Path.GetFileNameWithoutExtension(filePath);
                 // The foreach variable is fresh on each pass, so every closure uploads its own
                 // file.
-                var t = new TransactionUploadItem(() => {
+                var item = new TransactionUploadItem(() => {
                     return UploadImage(new UploadJob()
                     {
                         Path = filePath,
@@ -239,7 +239,7 @@ namespace BinderApp.Models
                     Path = filePath,
                     Transaction = Transaction,
                 };
-                TransactionUploadItemList.Add(t);
+                TransactionUploadItemList.Add(item);
             }
         }
 

@@ -53,9 +53,9 @@ namespace BinderApp.Views
             if (entry.IsPassword)
             {
                 if (entry.Text == string.Empty)
-                    usernamePassword.IsVisible = false;
+                    passwordText.IsVisible = false;
                 else
-                    usernamePassword.IsVisible = true;
+                    passwordText.IsVisible = true;
             }
             else
             {
